@@ -156,7 +156,7 @@ namespace ObviTia
                 return true;
             }
 
-            if (normalized.Equals("aresuo.ini", StringComparison.OrdinalIgnoreCase) ||
+            if (normalized.Equals("pritavel.ini", StringComparison.OrdinalIgnoreCase) ||
                 normalized.Equals("aresuo-profiles.xml", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
