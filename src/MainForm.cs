@@ -1457,7 +1457,8 @@ private void CheckServerOnlineAsync(bool showChecking)
                                 WorkingDirectory = m_ClientDirectory,
                                 UseShellExecute = true
                             });
-                            System.Windows.Forms.Application.Exit();
+                            // Exit runs on the UI thread, whose message loop it has to end.
+                            BeginInvoke((MethodInvoker)System.Windows.Forms.Application.Exit);
                             return;
                         }
                     }
@@ -1482,13 +1483,17 @@ private void CheckServerOnlineAsync(bool showChecking)
                 {
                     // Always runs, even after an error or a cancel, so the busy flag is cleared
                     // and the buttons are restored. Play stays disabled while the game is running.
-                    this.Invoke((MethodInvoker)delegate
+                    // A launcher that is exiting to restart itself has no window left to update.
+                    if (!m_IsSelfUpdating)
                     {
-                        m_IsBusy = false;
-                        btnCheckFiles.Enabled = !IsGameRunning();
-                        btnCancel.Visible = false;
-                        btnPlay.Enabled = !IsGameRunning();
-                    });
+                        this.Invoke((MethodInvoker)delegate
+                        {
+                            m_IsBusy = false;
+                            btnCheckFiles.Enabled = !IsGameRunning();
+                            btnCancel.Visible = false;
+                            btnPlay.Enabled = !IsGameRunning();
+                        });
+                    }
                 }
             });
             m_WorkThread.IsBackground = true;
