@@ -193,8 +193,9 @@ namespace ObviTia
             m_ServerStatusTimer.Tick += ServerStatusTimer_Tick;
             m_ServerStatusTimer.Start();
 
-            // File verification starts on every launch.
-            StartVerificationProcess();
+            // File verification starts on every launch, once the form's message loop runs, so that
+            // its worker's log lines are marshalled to the UI thread.
+            BeginInvoke((MethodInvoker)delegate { StartVerificationProcess(); });
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ unshare --net bash -c '
     ip link set lo up
     Xvfb :87 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 &
     xvfb=$!
-    sleep 1
+    while [ ! -e /tmp/.X11-unix/X87 ]; do sleep 0.2; done
     status=0
     DISPLAY=:87 dotnet test tests/ObviTia.Tests.csproj -c Release --no-build "$@" 2>&1 | tee "'"$work"'/test.log" || status=$?
     kill $xvfb
