@@ -46,20 +46,19 @@ namespace ObviTia
         /// </summary>
         public static bool PerformHandshake(out string error)
         {
-            string timestamp = ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds)
-                .ToString(System.Globalization.CultureInfo.InvariantCulture);
+            long timestamp = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             byte[] nonceBytes = new byte[16];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
                 random.GetBytes(nonceBytes);
             string nonce = ToHex(nonceBytes);
             string signature;
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(LauncherConfig.SharedSecret)))
-                signature = ToHex(hmac.ComputeHash(Encoding.UTF8.GetBytes(LauncherConfig.RequiredClientVersion + "|" + timestamp + "|" + nonce)));
+                signature = ToHex(hmac.ComputeHash(Encoding.UTF8.GetBytes(LauncherConfig.RequiredClientVersion + "|" + timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + nonce)));
 
             string body = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
             {
                 { "client_version", LauncherConfig.RequiredClientVersion },
-                { "timestamp", long.Parse(timestamp, System.Globalization.CultureInfo.InvariantCulture) },
+                { "timestamp", timestamp },
                 { "nonce", nonce },
                 { "signature", signature }
             });
