@@ -1,6 +1,6 @@
 #!/bin/sh
 # Starts the installer or the installed launcher against the stand-ins of the shard's hosts, inside
-# the test network of /work/shared/PLAN.md (stand-in for the shard's fixed addresses), as root:
+# the test network described in the README's "Start" section (stand-in for the shard's fixed addresses), as root:
 #   stubs/start.sh installer            the installer (a copy of the launcher build output)
 #   stubs/start.sh launcher [DIR ...]   one installed launcher per DIR (default: $HOME/ClassicBramero of the run)
 #   stubs/start.sh exec CMD [ARG ...]   CMD inside the running test network, with the run's environment
