@@ -10,13 +10,14 @@ dotnet build tests/ObviTia.Tests.csproj -c Release
 sox -n -r 16000 -c 1 -b 16 "$work/input.wav" synth 2 sine 440 vol 0.5
 export LD_LIBRARY_PATH="$work/lib" WINMM_INPUT_FILE="$work/input.wav" WINMM_OUTPUT_FILE="$work/output.pcm"
 unshare --net bash -c '
+    set -o pipefail
     ip link set lo up
-    Xvfb :87 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 &
+    Xvfb :87 -screen 0 1024x768x24 -nolisten tcp -noreset >/dev/null 2>&1 &
     xvfb=$!
-    while [ ! -e /tmp/.X11-unix/X87 ]; do sleep 0.2; done
+    until DISPLAY=:87 xdpyinfo >/dev/null 2>&1; do sleep 0.2; done
     status=0
     DISPLAY=:87 dotnet test tests/ObviTia.Tests.csproj -c Release --no-build "$@" 2>&1 | tee "'"$work"'/test.log" || status=$?
-    kill $xvfb
+    kill $xvfb; wait $xvfb
     exit $status' run "$@" || status=$?
 summary=$(grep -Eo "Failed: +[0-9]+, Passed: +[0-9]+" "$work/test.log" | tail -1)
 failed=$(echo "$summary" | grep -Eo "Failed: +[0-9]+" | grep -Eo "[0-9]+" || echo 1)
