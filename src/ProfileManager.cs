@@ -146,7 +146,8 @@ namespace ObviTia
                     bool isProfSelected = string.Equals(profile.ProfileName, selectedProfileName, StringComparison.OrdinalIgnoreCase);
                     
                     string encAcc = EncodeBase64(profile.Account);
-                    string encPw = EncodeBase64(profile.Password);
+                    // A password is kept on disk only when its profile asks to save it.
+                    string encPw = profile.SavePassword ? EncodeBase64(profile.Password) : "";
                     
                     xmlBuilder.AppendLine(string.Format("    <profile name=\"{0}\" base64encrypted=\"true\" account=\"{1}\" password=\"{2}\" optionautologin=\"{3}\" optionsavepassword=\"{4}\" optionfastlogin=\"{5}\" isselected=\"{6}\"/>",
                         EscapeXml(profile.ProfileName),

@@ -61,7 +61,7 @@ public class ProfileManagerTests : IDisposable
         List<AccountProfile> profiles = new List<AccountProfile>
         {
             new AccountProfile { ProfileName = "A&B <\"q\"> 'x'", Account = "acc", Password = "sëcret\"<", AutoLogin = true },
-            new AccountProfile { ProfileName = "Second", Account = "", Password = "", SavePassword = false, FastLogin = true }
+            new AccountProfile { ProfileName = "Second", Account = "", Password = "not kept", SavePassword = false, FastLogin = true }
         };
         string error;
         Assert.True(ProfileManager.SaveProfiles(m_Dir, profiles, "SECOND", out error));
