@@ -395,6 +395,7 @@ namespace ObviTia
                 while (retries > 0 && !downloaded && !m_CancelRequested)
                 {
                     string tempPath = localFilePath + ".tmp";
+                    long fileDownloadedBytes = 0;
                     try
                     {
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(downloadUrl);
@@ -403,7 +404,6 @@ namespace ObviTia
                         req.UserAgent = "BrameroUOLauncher/1.0";
 
                         DateTime startTime = DateTime.UtcNow;
-                        long fileDownloadedBytes = 0;
 
                         using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                         using (System.IO.Stream respStream = resp.GetResponseStream())
@@ -429,6 +429,15 @@ namespace ObviTia
                         {
                             if (File.Exists(tempPath)) File.Delete(tempPath);
                             return false;
+                        }
+
+                        // A file is installed only when it is the one the manifest lists.
+                        if (fileDownloadedBytes != entry.Size)
+                            throw new InvalidDataException(string.Format("size {0} instead of {1}", fileDownloadedBytes, entry.Size));
+                        using (SHA256 sha256 = SHA256.Create())
+                        {
+                            if (!string.Equals(ComputeSha256(tempPath, sha256), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                                throw new InvalidDataException("checksum mismatch");
                         }
 
                         bool launcherBeingUpdated = false;
@@ -466,6 +475,8 @@ namespace ObviTia
                     catch (Exception ex)
                     {
                         retries--;
+                        // The next attempt counts this file's bytes again.
+                        downloadedBytes -= fileDownloadedBytes;
                         OnLog(string.Format("Download error for {0}: {1}. Retries remaining: {2}", safeRelative, ex.Message, retries));
                         Thread.Sleep(1000);
                     }

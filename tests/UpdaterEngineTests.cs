@@ -137,6 +137,12 @@ public class UpdaterEngineTests : IDisposable
         Assert.Equal(3, m_Server.Requests.Count(r => r == "GET /client/gone.txt"));
         Assert.Empty(Directory.GetFiles(m_Client, "*.tmp", SearchOption.AllDirectories));
         Assert.False(engine.SelfUpdated);
+
+        // A file that arrives other than the manifest lists it is not installed.
+        m_Server.AddFile("client/art.mul", "tampered");
+        Put("art.mul", "old");
+        Assert.False(engine.DownloadFiles(new List<ManifestFileEntry> { Entry("art.mul", "original") }, m_Server.Url + "client/"));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(m_Client, "art.mul")));
     }
 
     [Fact]
