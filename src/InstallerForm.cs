@@ -356,7 +356,9 @@ namespace ObviTia
                 }
                 catch (Exception ex)
                 {
-                    SetErrorState("Installation error: " + ex.Message);
+                    // After Cancel or closing, the window is gone and nothing is shown.
+                    try { SetErrorState("Installation error: " + ex.Message); }
+                    catch (InvalidOperationException) { }
                 }
             });
 

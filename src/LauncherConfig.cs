@@ -37,10 +37,10 @@ namespace ObviTia
         public static string BaseDownloadUrl = DefaultBaseDownloadUrl;
 
         public const string ServerStatusUrl = "https://shard.example/api/server-status.php";
-        public const string DefaultAuthUrl = "http://203.0.113.10:2594/auth/";
+        public const string DefaultAuthUrl = "https://203.0.113.10:2594/auth/";
         public static string AuthUrl = DefaultAuthUrl;
         public static string VoiceUrl = "";
-        public const string DefaultPortalAuthUrl = "http://203.0.113.10/api/launcher-auth.php";
+        public const string DefaultPortalAuthUrl = "https://203.0.113.10/api/launcher-auth.php";
         public static string PortalAuthUrl = DefaultPortalAuthUrl;
 
         // Voice
@@ -269,9 +269,9 @@ namespace ObviTia
         }
 
         /// <summary>
-        /// The file is rewritten in place: the first matching key line is replaced and its key is
-        /// normalised to this spelling, and a missing key is appended. Comments and other lines
-        /// keep their order.
+        /// The file is rewritten in place: the last matching key line, the one LoadConfig reads, is
+        /// replaced and its key is normalised to this spelling, and a missing key is appended.
+        /// Comments and other lines keep their order.
         /// </summary>
         private static void SaveConfigValue(string clientDirectory, string key, string value)
         {
@@ -283,7 +283,7 @@ namespace ObviTia
             {
                 List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
                 bool found = false;
-                for (int i = 0; i < lines.Count; i++)
+                for (int i = lines.Count - 1; i >= 0; i--)
                 {
                     string li = lines[i].Trim();
                     // Comment lines are skipped, so a commented-out "#Key=..." is never revived;

@@ -263,13 +263,16 @@ namespace ObviTia
             btnOpenFolder.Text = Localized("GameFolder", "Game folder", culture);
             btnCheckFiles.Text = Localized("CheckAgain", "Check again", culture);
             btnCancel.Text = Localized("Cancel", "Cancel", culture);
-            btnPlay.Text = Localized("Play", "PLAY", culture);
+            if (!IsGameRunning())
+                btnPlay.Text = Localized("Play", "PLAY", culture);
             lblMicrophoneDevice.Text = Localized("InputDevice", "Input device:", culture);
             btnRefreshMicrophones.Text = Localized("Refresh", "Refresh", culture);
             lblOutputDevice.Text = Localized("OutputDevice", "Output device:", culture);
             lblMicrophoneLevel.Text = Localized("MicrophoneLevel", "Microphone level:", culture);
-            lblMicrophoneCaptureStatus.Text = Localized("MeterPaused", "Meter paused.", culture);
-            lblVoiceStatus.Text = Localized("VoiceNotConnected", "Voice: not connected", culture);
+            if (m_MicrophoneMonitor == null)
+                lblMicrophoneCaptureStatus.Text = Localized("MeterPaused", "Meter paused.", culture);
+            if (m_VoiceClient == null)
+                lblVoiceStatus.Text = Localized("VoiceNotConnected", "Voice: not connected", culture);
             lblHotkeys.Text = Localized("Hotkeys", "Hotkeys", culture);
             lblPushToTalkHotkey.Text = Localized("PushToTalk", "Push-to-talk:", culture);
             btnToggleMicrophone.Text = GetMicrophoneToggleText(culture);
@@ -822,7 +825,7 @@ private void CmbServers_SelectedIndexChanged(object sender, EventArgs e)
 
     LauncherConfig.ServerHost = endpoint.Host;
     LauncherConfig.ServerPort = endpoint.Port;
-    LauncherConfig.AuthUrl = string.Format("http://{0}:{1}/auth/", endpoint.Host, 2594);
+    LauncherConfig.AuthUrl = string.Format("https://{0}:{1}/auth/", endpoint.Host, 2594);
     LauncherConfig.RequireSelectedServerAuthRoute = false;
 
     // Skip auth for local servers
@@ -1478,22 +1481,37 @@ private void CheckServerOnlineAsync(bool showChecking)
                 }
                 catch (Exception ex)
                 {
-                    SetErrorState("Verification error: " + ex.Message);
+                    // The window may have been closed while the check ran; then nothing is shown.
+                    try { SetErrorState("Verification error: " + ex.Message); }
+                    catch (InvalidOperationException) { }
                 }
                 finally
                 {
                     // Always runs, even after an error or a cancel, so the busy flag is cleared
-                    // and the buttons are restored. Play stays disabled while the game is running.
+                    // and the buttons are restored. Play stays disabled while the game is running,
+                    // and while a launch handed on above is still being authorized.
                     // A launcher that is exiting to restart itself has no window left to update.
                     if (!m_IsSelfUpdating)
                     {
-                        this.Invoke((MethodInvoker)delegate
+                        try
                         {
-                            m_IsBusy = false;
-                            btnCheckFiles.Enabled = !IsGameRunning();
-                            btnCancel.Visible = false;
-                            btnPlay.Enabled = !IsGameRunning();
-                        });
+                            this.Invoke((MethodInvoker)delegate
+                            {
+                                m_IsBusy = false;
+                                btnCheckFiles.Enabled = !IsGameRunning();
+                                btnCancel.Visible = false;
+                                btnPlay.Enabled &= !IsGameRunning();
+                                // Play clicked after the check above looked at the flag launches
+                                // now, or is dropped when the files are not ready.
+                                if (m_LaunchWhenReady)
+                                {
+                                    m_LaunchWhenReady = false;
+                                    if (m_IsReadyToPlay)
+                                        ExecuteLaunchSequence();
+                                }
+                            });
+                        }
+                        catch (InvalidOperationException) { }
                     }
                 }
             });

@@ -177,16 +177,20 @@ namespace ObviTia
                     }
                 }
 
-                // Do not requeue the buffer once stopping has begun, so that
+                // The driver's thread may not call waveIn functions, so the buffer is requeued
+                // from the thread pool. Do not requeue the buffer once stopping has begun, so that
                 // closing the device cannot race a buffer handed back to Windows.
-                lock (m_StateSync)
+                ThreadPool.QueueUserWorkItem(delegate
                 {
-                    if (m_Stopping)
-                        return;
-                    header.BytesRecorded = 0;
-                    Marshal.StructureToPtr(header, parameter1, false);
-                    WaveInAddBuffer(waveIn, parameter1, (uint)Marshal.SizeOf(typeof(WaveHeader)));
-                }
+                    lock (m_StateSync)
+                    {
+                        if (m_Stopping)
+                            return;
+                        header.BytesRecorded = 0;
+                        Marshal.StructureToPtr(header, parameter1, false);
+                        WaveInAddBuffer(waveIn, parameter1, (uint)Marshal.SizeOf(typeof(WaveHeader)));
+                    }
+                });
             }
             catch
             {

@@ -56,7 +56,7 @@ if [ "${1:-}" = __inner ]; then
     SHARD="$STUBS/shard/bin/Release/net10.0/Shard.dll"
     SECRET=${SHARD_SECRET:-$(sed -n 's/.*SharedSecret = "\(.*\)";.*/\1/p' "$ROOT/src/LauncherConfig.cs")}
     dotnet "$SHARD" --name main --log "$RUN/shard-main.log" --accounts "$STUBS/accounts.txt" --secret "$SECRET" \
-        --require-auth --game 203.0.113.10:2593 --http 203.0.113.10:80 --http 203.0.113.10:2594 \
+        --require-auth --game 203.0.113.10:2593 --https 203.0.113.10:2594 \
         --https 203.0.113.10:443 --cert "$RUN/tls/server.pem" --key "$RUN/tls/server.key" \
         --files "$RUN/served" --base-url https://shard.example/client/ --remove "$RUN/remove_files.txt" \
         --rtc-url wss://shard.example/rtc/ &

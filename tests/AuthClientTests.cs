@@ -52,6 +52,7 @@ public class AuthClientTests : IDisposable
         Assert.Null(error);
         Assert.Equal(new[] { "POST /auth/" }, m_Auth.Requests);
         Assert.Empty(m_Portal.Requests);
+        Assert.All(new[] { LauncherConfig.DefaultAuthUrl, LauncherConfig.DefaultPortalAuthUrl }, url => Assert.StartsWith("https://", url));
     }
 
     [Theory]

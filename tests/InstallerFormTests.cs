@@ -60,6 +60,23 @@ public class InstallerFormTests : IDisposable
         Assert.True(m_Host.Invoke(() => TestSupport.Get<Button>(m_Host.Form, "btnFinish").Visible));
     }
 
+    [Fact]
+    public void ClosingDuringInstallation_CancelsAndEndsTheWorker()
+    {
+        m_Server.ServeManifest("client/manifest.json", "", "tiledata.mul=tiles");
+        System.Threading.ManualResetEvent release = new System.Threading.ManualResetEvent(false);
+        m_Server.Handler = (context, body) => context.Request.Url.AbsolutePath.EndsWith("tiledata.mul") && !release.WaitOne(10000);
+        Start(m_Dir);
+        Assert.True(TestSupport.WaitUntil(() => m_Server.Requests.Contains("GET /files/tiledata.mul")));
+        System.Threading.Thread worker = TestSupport.Get<System.Threading.Thread>(m_Host.Form, "m_WorkThread");
+
+        m_Host.Dispose();
+        release.Set();
+
+        Assert.True(worker.Join(10000));
+        Assert.False(File.Exists(Path.Combine(m_Dir, "tiledata.mul")));
+    }
+
     [Theory]
     [InlineData("   ", "Please specify an installation folder.")]
     [InlineData(null, "Failed to create the folder")]

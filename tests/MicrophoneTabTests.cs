@@ -105,6 +105,9 @@ namespace ObviTia.Tests
             Assert.Equal(0, m_Host.Invoke(() => meter.Value));
             ShowMicrophoneTab();
             Assert.True(m_Host.WaitUntil(f => meter.Value >= 20, 3000), "the level meter follows the input");
+            int frames = 0;
+            TestSupport.Get<WaveInLevelMonitor>(m_Host.Form, "m_MicrophoneMonitor").AudioFrameCaptured += frame => Interlocked.Increment(ref frames);
+            Assert.True(TestSupport.WaitUntil(() => frames > 10, 3000), "capture goes on past the first buffers");
             Assert.Equal("Listening to: " + Microphone, m_Host.Invoke(() => Control<Label>("lblMicrophoneCaptureStatus").Text));
         }
 

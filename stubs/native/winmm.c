@@ -1,7 +1,9 @@
 /* Stand-in for winmm.dll (waveIn/waveOut audio devices) on Linux, loaded by Mono as libwinmm.so.
    One input and one output device, 16 kHz mono 16-bit PCM only. Input plays the PCM or WAV file named by
    WINMM_INPUT_FILE in a loop (silence without one), in real time; output appends what it plays to the file
-   named by WINMM_OUTPUT_FILE. Buffers come back through the CALLBACK_FUNCTION from the device's thread. */
+   named by WINMM_OUTPUT_FILE. Buffers come back through the CALLBACK_FUNCTION from the device's thread.
+   Windows forbids waveIn/waveOut calls from inside that callback (they can deadlock the driver): here a
+   buffer queued from inside it is refused with MMSYSERR_ERROR and a line on stderr. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -15,7 +17,7 @@ typedef struct { uint16_t tag, channels; uint32_t rate, avgBytes; uint16_t align
 typedef struct { uint16_t mid, pid; uint32_t version; uint16_t name[32]; uint32_t formats; uint16_t channels, reserved; uint32_t support; } CAPS;
 typedef void (*Callback)(void *dev, uint32_t msg, uintptr_t inst, uintptr_t p1, uintptr_t p2);
 
-enum { OK = 0, BADDEVICEID = 2, INVALHANDLE = 5, INVALFLAG = 10, INVALPARAM = 11, BADFORMAT = 32, STILLPLAYING = 33, UNPREPARED = 34 };
+enum { OK = 0, ERROR = 1, BADDEVICEID = 2, INVALHANDLE = 5, INVALFLAG = 10, INVALPARAM = 11, BADFORMAT = 32, STILLPLAYING = 33, UNPREPARED = 34 };
 enum { DONE = 1, PREPARED = 2, INQUEUE = 0x10, WIM_DATA = 0x3C0, WOM_DONE = 0x3BD, BYTES_PER_SECOND = 32000 };
 
 typedef struct
@@ -123,11 +125,15 @@ static void play(WAVEHDR *h)
     }
 }
 
+static __thread int in_callback;
+
 static void finish(Dev *d, WAVEHDR *h)
 {
     h->flags = (h->flags | DONE) & ~INQUEUE;
+    in_callback = 1;
     if (d->cb)
         d->cb(d, d->input ? WIM_DATA : WOM_DONE, d->inst, (uintptr_t)h, 0);
+    in_callback = 0;
 }
 
 /* Hands back each queued buffer after its play time; input only while started. The lock is never held
@@ -219,6 +225,11 @@ static MMRESULT add(Dev *d, WAVEHDR *h)
         return UNPREPARED;
     if (h->flags & INQUEUE)
         return STILLPLAYING;
+    if (in_callback)
+    {
+        fprintf(stderr, "winmm stand-in: a buffer was queued from inside the driver callback; refused\n");
+        return ERROR;
+    }
     h->flags = (h->flags | INQUEUE) & ~DONE;
     h->next = NULL;
     h->recorded = 0;

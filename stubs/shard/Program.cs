@@ -3,7 +3,7 @@
 // server. stubs/start.sh starts it once for the main shard and once for the local one, bound only
 // to the addresses given on its command line:
 //   --name N --log FILE --accounts FILE (account:password lines) --secret S [--require-auth]
-//   --game IP:PORT [--http IP:PORT ...] [--https IP:PORT --cert PEM --key PEM]
+//   --game IP:PORT [--http IP:PORT ...] [--https IP:PORT ... --cert PEM --key PEM]
 //   [--files DIR --base-url URL [--remove FILE (one path a line)]] [--rtc-url URL]
 // Game login line (from the game client stand-in): "LOGIN account password"; answer "OK" or
 // "ERROR reason"; the connection counts as a character in game while it stays open.
@@ -70,10 +70,10 @@ namespace ShardStandIn
             {
                 foreach (string endPoint in Options("http"))
                     kestrel.Listen(IPEndPoint.Parse(endPoint));
-                if (Option("https") != null)
+                foreach (string endPoint in Options("https"))
                 {
                     X509Certificate2 certificate = X509Certificate2.CreateFromPemFile(Option("cert"), Option("key"));
-                    kestrel.Listen(IPEndPoint.Parse(Option("https")), listen => listen.UseHttps(certificate));
+                    kestrel.Listen(IPEndPoint.Parse(endPoint), listen => listen.UseHttps(certificate));
                 }
             });
 
