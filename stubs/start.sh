@@ -146,12 +146,13 @@ rm -rf "$RUN/installer"/*
 cp -r "$LOUT"/. "$RUN/installer/"
 printf '127.0.0.1 localhost\n203.0.113.10 shard.example status.example\n' > "$RUN/hosts"
 
-# A throwaway CA and a server certificate for both names, trusted by Mono under the run's HOME.
+# A throwaway CA and a server certificate for both names and the address (also as a DNS entry, the
+# form Mono matches an address against), trusted by Mono under the run's HOME.
 T=$RUN/tls
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=Stand-in test CA" -keyout "$T/ca.key" -out "$T/ca.pem" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2> /dev/null
 openssl req -newkey rsa:2048 -nodes -subj "/CN=shard.example" -keyout "$T/server.key" -out "$T/server.csr" 2> /dev/null
-printf 'subjectAltName=DNS:shard.example,DNS:status.example,IP:203.0.113.10\nextendedKeyUsage=serverAuth\n' > "$T/ext.cnf"
+printf 'subjectAltName=DNS:shard.example,DNS:status.example,IP:203.0.113.10,DNS:203.0.113.10\nextendedKeyUsage=serverAuth\n' > "$T/ext.cnf"
 openssl x509 -req -in "$T/server.csr" -CA "$T/ca.pem" -CAkey "$T/ca.key" -CAcreateserial -days 2 \
     -extfile "$T/ext.cnf" -out "$T/server.pem" 2> /dev/null
 rm -rf "$RUN/home/.config/.mono"
