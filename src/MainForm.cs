@@ -1657,21 +1657,26 @@ private void ExecuteLaunchSequence()
         string authError;
         bool authSuccess = AuthClient.PerformHandshake(out authError);
 
-        this.Invoke((MethodInvoker)delegate
+        // A launcher closed during the handshake has no window left to report to.
+        try
         {
-            if (!authSuccess)
+            this.Invoke((MethodInvoker)delegate
             {
-                // A false result without an error message is reported as a timeout.
-                string msg = "Could not authorize launch: " + (authError ?? "Response timed out");
-                AppendLog(msg);
-                lblStatusMessage.Text = msg;
-                btnPlay.Enabled = true;
-                return;
-            }
+                if (!authSuccess)
+                {
+                    // A false result without an error message is reported as a timeout.
+                    string msg = "Could not authorize launch: " + (authError ?? "Response timed out");
+                    AppendLog(msg);
+                    lblStatusMessage.Text = msg;
+                    btnPlay.Enabled = true;
+                    return;
+                }
 
-            AppendLog("Launcher authorized successfully.");
-            LaunchClassicUOClient();
-        });
+                AppendLog("Launcher authorized successfully.");
+                LaunchClassicUOClient();
+            });
+        }
+        catch (InvalidOperationException) { }
     });
 }
 
