@@ -132,8 +132,8 @@ namespace ObviTia
         }
 
         private System.ComponentModel.IContainer components = null;
-        private Label label1;
-        private Label label2;
+        private Label lblConnection;
+        private Label lblLanguage;
         private ComboBox cmbLanguage;
         private PictureBox brameroLogo;
         [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
@@ -255,8 +255,8 @@ namespace ObviTia
             lblPassword.Text = Localized("Password", "Password:", culture);
             lblSavePassword.Text = Localized("SavePassword", "Save password", culture);
             lblShowPassword.Text = Localized("ShowPassword", "Show password", culture);
-            label1.Text = Localized("Connection", "Connection:", culture);
-            label2.Text = Localized("Language", "Language:", culture);
+            lblConnection.Text = Localized("Connection", "Connection:", culture);
+            lblLanguage.Text = Localized("Language", "Language:", culture);
             chkAutoLogin.Text = Localized("AutoLogin", "Auto Login", culture);
             chkFastLogin.Text = Localized("FastLogin", "Fast Login", culture);
             chkFullCheck.Text = Localized("FullCheck", "Full file verification", culture);
@@ -1987,9 +1987,9 @@ private void ExecuteLaunchSequence()
             this.lblVersionInfo = new System.Windows.Forms.Label();
             this.grpAccount = new System.Windows.Forms.GroupBox();
             this.chkFastLogin = new System.Windows.Forms.CheckBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.lblLanguage = new System.Windows.Forms.Label();
             this.cmbLanguage = new System.Windows.Forms.ComboBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblConnection = new System.Windows.Forms.Label();
             this.lblProfile = new System.Windows.Forms.Label();
             this.cmbProfiles = new System.Windows.Forms.ComboBox();
             this.btnNewProfile = new System.Windows.Forms.Button();
@@ -2144,9 +2144,9 @@ private void ExecuteLaunchSequence()
             // 
             this.grpAccount.BackColor = System.Drawing.Color.FromArgb(24, 24, 30);
             this.grpAccount.Controls.Add(this.chkFastLogin);
-            this.grpAccount.Controls.Add(this.label2);
+            this.grpAccount.Controls.Add(this.lblLanguage);
             this.grpAccount.Controls.Add(this.cmbLanguage);
-            this.grpAccount.Controls.Add(this.label1);
+            this.grpAccount.Controls.Add(this.lblConnection);
             this.grpAccount.Controls.Add(this.lblProfile);
             this.grpAccount.Controls.Add(this.cmbProfiles);
             this.grpAccount.Controls.Add(this.btnNewProfile);
@@ -2182,15 +2182,15 @@ private void ExecuteLaunchSequence()
             this.chkFastLogin.Visible = false;
             this.chkFastLogin.CheckedChanged += new System.EventHandler(this.Credentials_Changed);
             // 
-            // label2
+            // lblLanguage
             // 
-            this.label2.Font = new System.Drawing.Font("Segoe UI", 9F);
-            this.label2.ForeColor = System.Drawing.Color.FromArgb(212, 212, 216);
-            this.label2.Location = new System.Drawing.Point(488, 100);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(92, 22);
-            this.label2.TabIndex = 16;
-            this.label2.Text = "Language:";
+            this.lblLanguage.Font = new System.Drawing.Font("Segoe UI", 9F);
+            this.lblLanguage.ForeColor = System.Drawing.Color.FromArgb(212, 212, 216);
+            this.lblLanguage.Location = new System.Drawing.Point(488, 100);
+            this.lblLanguage.Name = "lblLanguage";
+            this.lblLanguage.Size = new System.Drawing.Size(92, 22);
+            this.lblLanguage.TabIndex = 16;
+            this.lblLanguage.Text = "Language:";
             // 
             // cmbLanguage
             // 
@@ -2203,15 +2203,15 @@ private void ExecuteLaunchSequence()
             this.cmbLanguage.Size = new System.Drawing.Size(133, 21);
             this.cmbLanguage.TabIndex = 15;
             // 
-            // label1
+            // lblConnection
             // 
-            this.label1.Font = new System.Drawing.Font("Segoe UI", 9F);
-            this.label1.ForeColor = System.Drawing.Color.FromArgb(212, 212, 216);
-            this.label1.Location = new System.Drawing.Point(488, 69);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(92, 22);
-            this.label1.TabIndex = 14;
-            this.label1.Text = "Connection:";
+            this.lblConnection.Font = new System.Drawing.Font("Segoe UI", 9F);
+            this.lblConnection.ForeColor = System.Drawing.Color.FromArgb(212, 212, 216);
+            this.lblConnection.Location = new System.Drawing.Point(488, 69);
+            this.lblConnection.Name = "lblConnection";
+            this.lblConnection.Size = new System.Drawing.Size(92, 22);
+            this.lblConnection.TabIndex = 14;
+            this.lblConnection.Text = "Connection:";
             // 
             // lblProfile
             // 
