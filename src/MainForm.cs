@@ -333,8 +333,8 @@ namespace ObviTia
         private void LoadServerEndpoints()
         {
             cmbServers.Items.Clear();
-            cmbServers.Items.Add(new ServerEndpoint("BrameroUO Main", "203.0.113.10", 2593));
-            cmbServers.Items.Add(new ServerEndpoint("Local Server", "127.0.0.1", 2593));
+            cmbServers.Items.Add(new ServerEndpoint("BrameroUO Main", LauncherConfig.DefaultServerHost, LauncherConfig.DefaultServerPort));
+            cmbServers.Items.Add(new ServerEndpoint(LauncherConfig.LocalServerName, LauncherConfig.LocalServerHost, LauncherConfig.LocalServerPort));
         }
 
         /// <summary>
@@ -825,20 +825,20 @@ private void CmbServers_SelectedIndexChanged(object sender, EventArgs e)
 
     LauncherConfig.ServerHost = endpoint.Host;
     LauncherConfig.ServerPort = endpoint.Port;
-    LauncherConfig.AuthUrl = string.Format("https://{0}:{1}/auth/", endpoint.Host, 2594);
+    LauncherConfig.AuthUrl = string.Format("https://{0}:{1}/auth/", endpoint.Host, LauncherConfig.DefaultAuthPort);
     LauncherConfig.RequireSelectedServerAuthRoute = false;
 
     // Skip auth for local servers
-    bool isLocal = string.Equals(endpoint.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase) || 
-                   string.Equals(endpoint.Host, "192.168.1.175", StringComparison.OrdinalIgnoreCase);
+    bool isLocal = string.Equals(endpoint.Host, LauncherConfig.LocalServerHost, StringComparison.OrdinalIgnoreCase) || 
+                   string.Equals(endpoint.Host, LauncherConfig.LocalServerLanHost, StringComparison.OrdinalIgnoreCase);
     
-    LauncherConfig.SkipLauncherAuthorization = isLocal && endpoint.Port == 2593;
+    LauncherConfig.SkipLauncherAuthorization = isLocal && endpoint.Port == LauncherConfig.LocalServerPort;
 
     LauncherConfig.SaveSelectedServer(m_ClientDirectory, endpoint.Name);
 
     if (isLocal)
     {
-        Uri voiceUri = new UriBuilder("ws", "192.168.1.175", 8766, "/voice/").Uri;
+        Uri voiceUri = new UriBuilder("ws", LauncherConfig.LocalServerLanHost, LauncherConfig.DefaultVoicePort, "/voice/").Uri;
         LauncherConfig.SaveVoiceSettings(m_ClientDirectory, "webrtc", voiceUri.AbsoluteUri);
     }
     else
@@ -1271,7 +1271,7 @@ private void CheckServerOnlineAsync(bool showChecking)
     // dropped, so a slow reply for an earlier server cannot overwrite the label for the server now
     // selected.
     int requestId = Interlocked.Increment(ref m_ServerStatusRequestId);
-    bool isMainServer = string.Equals(server.Host, "203.0.113.10", StringComparison.OrdinalIgnoreCase) && server.Port == 2593;
+    bool isMainServer = string.Equals(server.Host, LauncherConfig.DefaultServerHost, StringComparison.OrdinalIgnoreCase) && server.Port == LauncherConfig.DefaultServerPort;
     string statusName = isMainServer ? "BrameroUO" : server.Name;
 
     if (showChecking)
@@ -1715,7 +1715,7 @@ private void ExecuteLaunchSequence()
                 AppendClassicUOArgument(arguments, "ip", LauncherConfig.ServerHost);
                 AppendClassicUOArgument(arguments, "port", LauncherConfig.ServerPort.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 AppendClassicUOArgument(arguments, "ultimaonlinedirectory", m_ClientDirectory);
-                AppendClassicUOArgument(arguments, "clientversion", "7.0.20.0");
+                AppendClassicUOArgument(arguments, "clientversion", LauncherConfig.RequiredClientVersion);
                 AppendClassicUOArgument(arguments, "saveaccount", activeProfile != null && activeProfile.SavePassword ? "true" : "false");
                 AppendClassicUOArgument(arguments, "autologin", activeProfile != null && activeProfile.AutoLogin ? "true" : "false");
                 // The language flag is only passed for Russian. For English the client keeps its
@@ -1838,14 +1838,14 @@ private void ExecuteLaunchSequence()
             try
             {
                 ServerEndpoint endpoint = cmbServers.SelectedItem as ServerEndpoint;
-                bool isLocalEndpoint = endpoint != null && (string.Equals(endpoint.Host, "192.168.1.175", StringComparison.OrdinalIgnoreCase) || string.Equals(endpoint.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase)) && endpoint.Port == 2593;
-                bool usesMainVoiceEndpoint = isLocalEndpoint || endpoint != null && string.Equals(endpoint.Host, "203.0.113.10", StringComparison.OrdinalIgnoreCase) && endpoint.Port == 2593;
+                bool isLocalEndpoint = endpoint != null && (string.Equals(endpoint.Host, LauncherConfig.LocalServerLanHost, StringComparison.OrdinalIgnoreCase) || string.Equals(endpoint.Host, LauncherConfig.LocalServerHost, StringComparison.OrdinalIgnoreCase)) && endpoint.Port == LauncherConfig.LocalServerPort;
+                bool usesMainVoiceEndpoint = isLocalEndpoint || endpoint != null && string.Equals(endpoint.Host, LauncherConfig.DefaultServerHost, StringComparison.OrdinalIgnoreCase) && endpoint.Port == LauncherConfig.DefaultServerPort;
                 // The voice settings are written before GetVoiceEndpoint is read below. Local
                 // servers get an explicit WebSocket URI. The main server uses webrtc with an empty
                 // endpoint. Any other server uses the legacy engine.
                 if (isLocalEndpoint)
                 {
-                    Uri voiceUri = new UriBuilder("ws", "192.168.1.175", 8766, "/voice/").Uri;
+                    Uri voiceUri = new UriBuilder("ws", LauncherConfig.LocalServerLanHost, LauncherConfig.DefaultVoicePort, "/voice/").Uri;
                     LauncherConfig.SaveVoiceSettings(m_ClientDirectory, "webrtc", voiceUri.AbsoluteUri);
                 }
                 else if (usesMainVoiceEndpoint)

@@ -520,7 +520,7 @@ namespace ObviTia
                 dict["ip"] = LauncherConfig.ServerHost;
                 dict["port"] = LauncherConfig.ServerPort;
                 dict["ultimaonlinedirectory"] = m_ClientDirectory;
-                dict["clientversion"] = "7.0.20.0";
+                dict["clientversion"] = LauncherConfig.RequiredClientVersion;
                 dict["last_server_name"] = "Bramero UO";
                 EnsureRazorPluginPath(dict, classicUoDir);
 
