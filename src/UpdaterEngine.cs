@@ -83,20 +83,20 @@ namespace ObviTia
             ManifestData manifest = new ManifestData();
 
             // Parse server host
-            Match m_host = Regex.Match(json, @"""server_host""\s*:\s*""([^""]+)""");
-            if (m_host.Success) manifest.ServerHost = UnescapeJsonString(m_host.Groups[1].Value);
+            Match mHost = Regex.Match(json, @"""server_host""\s*:\s*""([^""]+)""");
+            if (mHost.Success) manifest.ServerHost = UnescapeJsonString(mHost.Groups[1].Value);
 
             // Parse server port
-            Match m_port = Regex.Match(json, @"""server_port""\s*:\s*(\d+)");
-            if (m_port.Success) manifest.ServerPort = int.Parse(m_port.Groups[1].Value);
+            Match mPort = Regex.Match(json, @"""server_port""\s*:\s*(\d+)");
+            if (mPort.Success) manifest.ServerPort = int.Parse(mPort.Groups[1].Value);
 
             // Parse client version
-            Match m_ver = Regex.Match(json, @"""client_version""\s*:\s*""([^""]+)""");
-            if (m_ver.Success) manifest.ClientVersion = UnescapeJsonString(m_ver.Groups[1].Value);
+            Match mVersion = Regex.Match(json, @"""client_version""\s*:\s*""([^""]+)""");
+            if (mVersion.Success) manifest.ClientVersion = UnescapeJsonString(mVersion.Groups[1].Value);
 
             // Parse base url
-            Match m_base = Regex.Match(json, @"""base_url""\s*:\s*""([^""]+)""");
-            if (m_base.Success) manifest.BaseUrl = UnescapeJsonString(m_base.Groups[1].Value);
+            Match mBase = Regex.Match(json, @"""base_url""\s*:\s*""([^""]+)""");
+            if (mBase.Success) manifest.BaseUrl = UnescapeJsonString(mBase.Groups[1].Value);
 
             // Parse individual file entries using regex matching
             Regex reFile = new Regex(@"\{\s*""path""\s*:\s*""([^""]+)""\s*,\s*""size""\s*:\s*(\d+)\s*,\s*""sha256""\s*:\s*""([^""]+)""\s*(?:,\s*""critical""\s*:\s*(true|false))?\s*\}", RegexOptions.IgnoreCase);
