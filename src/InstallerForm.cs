@@ -327,7 +327,7 @@ namespace ObviTia
 
                     if (outdatedFiles.Count > 0)
                     {
-                        AppendLog(string.Format($"Downloading game files ({outdatedFiles.Count} files)..."));
+                        AppendLog($"Downloading game files ({outdatedFiles.Count} files)...");
                         bool success = m_Updater.DownloadFiles(outdatedFiles, manifest.BaseUrl);
                         if (!success)
                         {

@@ -117,7 +117,7 @@ namespace ObviTia
                     return;
 
                 m_Disposed = true;
-                ((IDisposable)m_Encoder).Dispose();
+                m_Encoder.Dispose();
             }
         }
     }

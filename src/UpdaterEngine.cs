@@ -181,7 +181,6 @@ namespace ObviTia
         public static bool IsMissingOnlyFile(string relativePath)
         {
             if (string.IsNullOrEmpty(relativePath)) return false;
-            string normalized = relativePath.Replace('\\', '/').TrimStart('/');
             return false;
         }
 

@@ -134,7 +134,7 @@ namespace ObviTia
                 Marshal.StructureToPtr(new WaveHeader
                 {
                     Data = buffer.Data,
-                    BufferLength = (uint)BufferSize,
+                    BufferLength = BufferSize,
                     BytesRecorded = 0,
                     User = UIntPtr.Zero,
                     Flags = 0,
