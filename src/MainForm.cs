@@ -813,46 +813,46 @@ namespace ObviTia
             cmbServers.SelectedIndex = 0;
         }
 
-/// <summary>
-/// Writes the chosen server's host, port and auth URL into the shared config. The auth URL always
-/// uses port 2594, whatever the game port. Local hosts on port 2593 skip launcher authorization.
-/// </summary>
-private void CmbServers_SelectedIndexChanged(object sender, EventArgs e)
-{
-    ServerEndpoint endpoint = cmbServers.SelectedItem as ServerEndpoint;
-    if (endpoint == null)
-        return;
+        /// <summary>
+        /// Writes the chosen server's host, port and auth URL into the shared config. The auth URL always
+        /// uses port 2594, whatever the game port. Local hosts on port 2593 skip launcher authorization.
+        /// </summary>
+        private void CmbServers_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            ServerEndpoint endpoint = cmbServers.SelectedItem as ServerEndpoint;
+            if (endpoint == null)
+                return;
 
-    LauncherConfig.ServerHost = endpoint.Host;
-    LauncherConfig.ServerPort = endpoint.Port;
-    LauncherConfig.AuthUrl = string.Format("https://{0}:{1}/auth/", endpoint.Host, LauncherConfig.DefaultAuthPort);
-    LauncherConfig.RequireSelectedServerAuthRoute = false;
+            LauncherConfig.ServerHost = endpoint.Host;
+            LauncherConfig.ServerPort = endpoint.Port;
+            LauncherConfig.AuthUrl = string.Format("https://{0}:{1}/auth/", endpoint.Host, LauncherConfig.DefaultAuthPort);
+            LauncherConfig.RequireSelectedServerAuthRoute = false;
 
-    // Skip auth for local servers
-    bool isLocal = string.Equals(endpoint.Host, LauncherConfig.LocalServerHost, StringComparison.OrdinalIgnoreCase) || 
-                   string.Equals(endpoint.Host, LauncherConfig.LocalServerLanHost, StringComparison.OrdinalIgnoreCase);
+            // Skip auth for local servers
+            bool isLocal = string.Equals(endpoint.Host, LauncherConfig.LocalServerHost, StringComparison.OrdinalIgnoreCase) || 
+                           string.Equals(endpoint.Host, LauncherConfig.LocalServerLanHost, StringComparison.OrdinalIgnoreCase);
     
-    LauncherConfig.SkipLauncherAuthorization = isLocal && endpoint.Port == LauncherConfig.LocalServerPort;
+            LauncherConfig.SkipLauncherAuthorization = isLocal && endpoint.Port == LauncherConfig.LocalServerPort;
 
-    LauncherConfig.SaveSelectedServer(m_ClientDirectory, endpoint.Name);
+            LauncherConfig.SaveSelectedServer(m_ClientDirectory, endpoint.Name);
 
-    if (isLocal)
-    {
-        Uri voiceUri = new UriBuilder("ws", LauncherConfig.LocalServerLanHost, LauncherConfig.DefaultVoicePort, "/voice/").Uri;
-        LauncherConfig.SaveVoiceSettings(m_ClientDirectory, "webrtc", voiceUri.AbsoluteUri);
-    }
-    else
-    {
-        LauncherConfig.SaveVoiceSettings(m_ClientDirectory, LauncherConfig.VoiceEngine, "");
-    }
+            if (isLocal)
+            {
+                Uri voiceUri = new UriBuilder("ws", LauncherConfig.LocalServerLanHost, LauncherConfig.DefaultVoicePort, "/voice/").Uri;
+                LauncherConfig.SaveVoiceSettings(m_ClientDirectory, "webrtc", voiceUri.AbsoluteUri);
+            }
+            else
+            {
+                LauncherConfig.SaveVoiceSettings(m_ClientDirectory, LauncherConfig.VoiceEngine, "");
+            }
 
-    AppendLog("Selected connection: " + endpoint.Name);
-    CheckServerOnlineAsync();
-    // m_Profiles is null during the first server selection in Load, before the profiles are
-    // loaded, so nothing is saved then.
-    if (m_Profiles != null)
-        SaveCurrentProfiles();
-}
+            AppendLog("Selected connection: " + endpoint.Name);
+            CheckServerOnlineAsync();
+            // m_Profiles is null during the first server selection in Load, before the profiles are
+            // loaded, so nothing is saved then.
+            if (m_Profiles != null)
+                SaveCurrentProfiles();
+        }
 
         private void ServerStatusTimer_Tick(object sender, EventArgs e)
         {
@@ -1261,97 +1261,97 @@ private void CmbServers_SelectedIndexChanged(object sender, EventArgs e)
             CheckServerOnlineAsync(true);
         }
 
-private void CheckServerOnlineAsync(bool showChecking)
-{
-    ServerEndpoint server = cmbServers.SelectedItem as ServerEndpoint;
-    if (server == null)
-        return;
-
-    // Each check takes a new id. A result that comes back after a newer check has started is
-    // dropped, so a slow reply for an earlier server cannot overwrite the label for the server now
-    // selected.
-    int requestId = Interlocked.Increment(ref m_ServerStatusRequestId);
-    bool isMainServer = string.Equals(server.Host, LauncherConfig.DefaultServerHost, StringComparison.OrdinalIgnoreCase) && server.Port == LauncherConfig.DefaultServerPort;
-    string statusName = isMainServer ? "BrameroUO" : server.Name;
-
-    if (showChecking)
-    {
-        lblServerStatus.Text = statusName + ": Checking...";
-        lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(234, 179, 8);
-    }
-
-    ThreadPool.QueueUserWorkItem(delegate(object state)
-    {
-        bool online;
-        int players = 0;
-        try
+        private void CheckServerOnlineAsync(bool showChecking)
         {
-            if (isMainServer)
+            ServerEndpoint server = cmbServers.SelectedItem as ServerEndpoint;
+            if (server == null)
+                return;
+
+            // Each check takes a new id. A result that comes back after a newer check has started is
+            // dropped, so a slow reply for an earlier server cannot overwrite the label for the server now
+            // selected.
+            int requestId = Interlocked.Increment(ref m_ServerStatusRequestId);
+            bool isMainServer = string.Equals(server.Host, LauncherConfig.DefaultServerHost, StringComparison.OrdinalIgnoreCase) && server.Port == LauncherConfig.DefaultServerPort;
+            string statusName = isMainServer ? "BrameroUO" : server.Name;
+
+            if (showChecking)
             {
-                // The main server reports its status through the HTTP API
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://status.example/api/server-status.php");
-                req.Timeout = 10000;
-                req.UserAgent = "BrameroUOLauncher/1.0";
-                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-                using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
+                lblServerStatus.Text = statusName + ": Checking...";
+                lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(234, 179, 8);
+            }
+
+            ThreadPool.QueueUserWorkItem(delegate(object state)
+            {
+                bool online;
+                int players = 0;
+                try
                 {
-                    var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    Dictionary<string, object> dict = serializer.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
-                    object onlineObj;
-                    // A missing or null body, or a missing "online" key, counts as offline.
-                    // Convert.ToBoolean accepts a JSON true/false or the strings "True"/"False".
-                    online = dict != null && dict.TryGetValue("online", out onlineObj) && Convert.ToBoolean(onlineObj);
+                    if (isMainServer)
+                    {
+                        // The main server reports its status through the HTTP API
+                        HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://status.example/api/server-status.php");
+                        req.Timeout = 10000;
+                        req.UserAgent = "BrameroUOLauncher/1.0";
+                        using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                        using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
+                        {
+                            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+                            Dictionary<string, object> dict = serializer.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
+                            object onlineObj;
+                            // A missing or null body, or a missing "online" key, counts as offline.
+                            // Convert.ToBoolean accepts a JSON true/false or the strings "True"/"False".
+                            online = dict != null && dict.TryGetValue("online", out onlineObj) && Convert.ToBoolean(onlineObj);
                     
-                    object playersObj;
-                    // The player count is read only when the server is online. A value that does
-                    // not parse leaves players at 0.
-                    if (online && dict.TryGetValue("players", out playersObj))
-                        int.TryParse(Convert.ToString(playersObj, System.Globalization.CultureInfo.InvariantCulture), out players);
+                            object playersObj;
+                            // The player count is read only when the server is online. A value that does
+                            // not parse leaves players at 0.
+                            if (online && dict.TryGetValue("players", out playersObj))
+                                int.TryParse(Convert.ToString(playersObj, System.Globalization.CultureInfo.InvariantCulture), out players);
+                        }
+                    }
+                    else
+                    {
+                        // Other servers are checked directly
+                        online = AuthClient.CheckServerStatus(server.Host, server.Port);
+                    }
                 }
-            }
-            else
-            {
-                // Other servers are checked directly
-                online = AuthClient.CheckServerStatus(server.Host, server.Port);
-            }
-        }
-        catch
-        {
-            online = false;
-        }
-
-        // The form may already be closed or have no handle when the background check finishes.
-        // BeginInvoke then throws InvalidOperationException, which is ignored.
-        try
-        {
-            BeginInvoke((MethodInvoker)(delegate
-            {
-                // This is the other half of the request-id rule: only the latest check may touch
-                // the label.
-                if (requestId != Volatile.Read(ref m_ServerStatusRequestId))
-                    return;
-
-                if (online)
+                catch
                 {
-                    lblServerStatus.Text = isMainServer
-                        ? string.Format("Online: {0}", Math.Max(0, players))
-                        : "● " + statusName + ": Online";
-                    lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(34, 197, 94);
+                    online = false;
                 }
-                else
+
+                // The form may already be closed or have no handle when the background check finishes.
+                // BeginInvoke then throws InvalidOperationException, which is ignored.
+                try
                 {
-                    lblServerStatus.Text = isMainServer
-                        ? "BrameroUO: Offline"
-                        : "● " + statusName + ": Offline";
-                    lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(239, 68, 68);
+                    BeginInvoke((MethodInvoker)(delegate
+                    {
+                        // This is the other half of the request-id rule: only the latest check may touch
+                        // the label.
+                        if (requestId != Volatile.Read(ref m_ServerStatusRequestId))
+                            return;
+
+                        if (online)
+                        {
+                            lblServerStatus.Text = isMainServer
+                                ? string.Format("Online: {0}", Math.Max(0, players))
+                                : "● " + statusName + ": Online";
+                            lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(34, 197, 94);
+                        }
+                        else
+                        {
+                            lblServerStatus.Text = isMainServer
+                                ? "BrameroUO: Offline"
+                                : "● " + statusName + ": Offline";
+                            lblServerStatus.ForeColor = System.Drawing.Color.FromArgb(239, 68, 68);
+                        }
+                    }));
                 }
-            }));
+                catch (InvalidOperationException)
+                {
+                }
+            });
         }
-        catch (InvalidOperationException)
-        {
-        }
-    });
-}
 
         /// <summary>
         /// Log lines come from worker threads too. Invoke blocks the caller until the line is
@@ -1615,70 +1615,70 @@ private void CheckServerOnlineAsync(bool showChecking)
             ExecuteLaunchSequence();
         }
 
-/// <summary>
-/// Can be called from the worker thread, so it moves itself onto the UI thread first. The profile
-/// is saved before authorization, so the launch uses what is shown on screen.
-/// </summary>
-private void ExecuteLaunchSequence()
-{
-    if (InvokeRequired)
-    {
-        Invoke((MethodInvoker)delegate
+        /// <summary>
+        /// Can be called from the worker thread, so it moves itself onto the UI thread first. The profile
+        /// is saved before authorization, so the launch uses what is shown on screen.
+        /// </summary>
+        private void ExecuteLaunchSequence()
         {
-            ExecuteLaunchSequence();
-        });
-        return;
-    }
-
-    btnPlay.Enabled = false;
-    lblStatusMessage.Text = "Saving profile and authorizing...";
-    
-    if (!SaveCurrentProfiles())
-    {
-        MessageBox.Show(this, "Could not save the profile. Check access to the game folder.", "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        btnPlay.Enabled = true;
-        return;
-    }
-
-    AppendLog("Authorizing launcher with the Bramero UO server...");
-
-    // Skip auth for local servers
-    if (LauncherConfig.SkipLauncherAuthorization)
-    {
-        AppendLog("Launcher authorization is skipped for Local Server.");
-        LaunchClassicUOClient();
-        return;
-    }
-
-    // The handshake blocks, so it runs on the thread pool. The result is sent back to the UI
-    // thread before any control is touched.
-    ThreadPool.QueueUserWorkItem(delegate(object state)
-    {
-        string authError;
-        bool authSuccess = AuthClient.PerformHandshake(out authError);
-
-        // A launcher closed during the handshake has no window left to report to.
-        try
-        {
-            this.Invoke((MethodInvoker)delegate
+            if (InvokeRequired)
             {
-                if (!authSuccess)
+                Invoke((MethodInvoker)delegate
                 {
-                    // A false result without an error message is reported as a timeout.
-                    string msg = "Could not authorize launch: " + (authError ?? "Response timed out");
-                    AppendLog(msg);
-                    lblStatusMessage.Text = msg;
-                    btnPlay.Enabled = true;
-                    return;
-                }
+                    ExecuteLaunchSequence();
+                });
+                return;
+            }
 
-                AppendLog("Launcher authorized successfully.");
+            btnPlay.Enabled = false;
+            lblStatusMessage.Text = "Saving profile and authorizing...";
+    
+            if (!SaveCurrentProfiles())
+            {
+                MessageBox.Show(this, "Could not save the profile. Check access to the game folder.", "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                btnPlay.Enabled = true;
+                return;
+            }
+
+            AppendLog("Authorizing launcher with the Bramero UO server...");
+
+            // Skip auth for local servers
+            if (LauncherConfig.SkipLauncherAuthorization)
+            {
+                AppendLog("Launcher authorization is skipped for Local Server.");
                 LaunchClassicUOClient();
+                return;
+            }
+
+            // The handshake blocks, so it runs on the thread pool. The result is sent back to the UI
+            // thread before any control is touched.
+            ThreadPool.QueueUserWorkItem(delegate(object state)
+            {
+                string authError;
+                bool authSuccess = AuthClient.PerformHandshake(out authError);
+
+                // A launcher closed during the handshake has no window left to report to.
+                try
+                {
+                    this.Invoke((MethodInvoker)delegate
+                    {
+                        if (!authSuccess)
+                        {
+                            // A false result without an error message is reported as a timeout.
+                            string msg = "Could not authorize launch: " + (authError ?? "Response timed out");
+                            AppendLog(msg);
+                            lblStatusMessage.Text = msg;
+                            btnPlay.Enabled = true;
+                            return;
+                        }
+
+                        AppendLog("Launcher authorized successfully.");
+                        LaunchClassicUOClient();
+                    });
+                }
+                catch (InvalidOperationException) { }
             });
         }
-        catch (InvalidOperationException) { }
-    });
-}
 
         private void LaunchClassicUOClient()
         {
