@@ -10,7 +10,8 @@ using Xunit;
 namespace ObviTia.Tests
 {
     /// <summary>
-    /// Jobs 9 and 10 through MainForm on the winmm and user32 stand-ins (LD_LIBRARY_PATH, DISPLAY).
+    /// The Microphone tab's meter and push-to-talk through MainForm on the winmm and user32
+    /// stand-ins (LD_LIBRARY_PATH, DISPLAY).
     /// A voice client of the test, put where StartVoiceClient keeps it, shows what reaches the voice
     /// server.
     /// </summary>
@@ -142,7 +143,7 @@ namespace ObviTia.Tests
             Assert.True(TestSupport.WaitUntil(() => OpusAudioTests.OutputLength() == start + OpusVoiceEncoder.PcmBytesPerFrame, 3000));
         }
 
-        /// <summary>Job 10: the hotkey is set by pressing it in its box; the real key held on the display transmits microphone audio.</summary>
+        /// <summary>The hotkey is set by pressing it in its box; the real key held on the display transmits microphone audio.</summary>
         [Fact]
         public void PushToTalk_SetByPressingItThenHeldKeyTransmits()
         {

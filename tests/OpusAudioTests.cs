@@ -120,7 +120,7 @@ namespace ObviTia.Tests
             Assert.InRange(crossings, 14, 18);
         }
 
-        /// <summary>Job 11's playback: decoded samples scaled by the volume byte, capped at 100.</summary>
+        /// <summary>Incoming voice playback: decoded samples scaled by the volume byte, capped at 100.</summary>
         [Theory]
         [InlineData(50, 50)]
         [InlineData(250, 100)]
