@@ -89,13 +89,13 @@ namespace ObviTia
                         
                         // Base64 here is an encoding, not encryption; values stay readable by
                         // anyone who can read the file.
-                        bool isEncrypted = node.Attributes["base64encrypted"] != null && node.Attributes["base64encrypted"].Value == "true";
+                        bool isBase64 = node.Attributes["base64encrypted"] != null && node.Attributes["base64encrypted"].Value == "true";
                         
                         string accRaw = node.Attributes["account"] != null ? node.Attributes["account"].Value : "";
                         string pwRaw = node.Attributes["password"] != null ? node.Attributes["password"].Value : "";
                         
-                        profile.Account = isEncrypted ? DecodeBase64(accRaw) : accRaw;
-                        profile.Password = isEncrypted ? DecodeBase64(pwRaw) : pwRaw;
+                        profile.Account = isBase64 ? DecodeBase64(accRaw) : accRaw;
+                        profile.Password = isBase64 ? DecodeBase64(pwRaw) : pwRaw;
                         
                         profile.AutoLogin = node.Attributes["optionautologin"] != null && node.Attributes["optionautologin"].Value == "true";
                         profile.SavePassword = node.Attributes["optionsavepassword"] != null && node.Attributes["optionsavepassword"].Value == "true";
